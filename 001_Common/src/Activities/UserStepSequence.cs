@@ -256,7 +256,7 @@ namespace Common.Activities
                 if ((activity.Status.IsSet(UserStepStatus.Completed) || activity.Status.IsSet(UserStepStatus.CompletedWithErrors)) 
                     && Helper.ConvertArgumentToBool(activity.ReRunnable) == false)
                 {
-                    OnUserStepSequenceChanged(BuildEventArgs(String.Format("Activity Sequence Index: {0} requested, but sequence marked not re-runnable.", activity.Index, NextActivity.Index)));
+                    OnUserStepSequenceChanged(BuildEventArgs(String.Format("Activity Sequence Index: {0} requested, but sequence marked not re-runnable.", activity.Index)));
                     proceed = false;
                 }
 
