@@ -125,15 +125,12 @@ namespace System.Activities
     /// </summary>
     public sealed class Bookmark
     {
-        internal Bookmark(string name, BookmarkCallback callback, BookmarkOptions options, NativeActivityContext context)
+        internal Bookmark(BookmarkCallback callback, BookmarkOptions options, NativeActivityContext context)
         {
-            Name = name;
             Callback = callback;
             Options = options;
             Context = context;
         }
-
-        public string Name { get; private set; }
 
         internal BookmarkCallback Callback { get; private set; }
 
@@ -197,7 +194,7 @@ namespace System.Activities
             if (!Activity.MayInduceIdle)
                 throw new InvalidOperationException(String.Format("'{0}' cannot create bookmarks: CanInduceIdle is false.", Activity.DisplayName));
 
-            var bookmark = new Bookmark(name, callback, options, this);
+            var bookmark = new Bookmark(callback, options, this);
             Application.Bookmarks[name] = bookmark;
             return bookmark;
         }
