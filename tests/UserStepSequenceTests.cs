@@ -79,6 +79,11 @@ namespace Common.Tests
             Resume("Pay");
             Assert.Equal("Activity Sequence Index: 0 requested, but sequence marked not re-runnable.", Resume("Order"));
             Assert.Equal("Pay", Resume("Pay"));
+
+            Start(true, "B");
+            string message;
+            _sequence.UpdateActivityStatus("B", UserStepStatus.Completed, out message);
+            Assert.Equal("Activity Sequence Index: 0 requested, but sequence marked not re-runnable.", Resume("B"));
         }
 
         [Fact]

@@ -245,6 +245,7 @@ namespace Common.Activities
                 // again if the re-run rule below allows it.
                 if (Helper.ConvertArgumentToBool(Ordered)
                     && activity != NextActivity
+                    && NextActivity != null
                     && activity.Index > NextActivity.Index)
                 {
                     OnUserStepSequenceChanged(BuildEventArgs(String.Format("Activity Sequence Index: {0} requested, but Index: {1} expected (Ordered Sequence)", activity.Index, NextActivity.Index)));
