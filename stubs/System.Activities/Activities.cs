@@ -216,6 +216,16 @@ namespace System.Activities
             : base(context.Application, context.Activity)
         {
         }
+
+        internal bool Handled { get; private set; }
+
+        /// <summary>
+        /// Marks the fault handled; one left unhandled goes on to the host.
+        /// </summary>
+        public void HandleFault()
+        {
+            Handled = true;
+        }
     }
 
     /// <summary>
@@ -265,8 +275,8 @@ namespace System.Activities
         }
 
         /// <summary>
-        /// Executes a scheduled activity, then calls its fault callback if it threw, else its
-        /// completion callback.
+        /// Executes a scheduled activity, then calls its fault callback if it threw, and rethrows
+        /// when that callback leaves the fault unhandled; else calls its completion callback.
         /// </summary>
         internal void RunChild(NativeActivityContext parent, ActivityInstance instance, CompletionCallback onCompleted, FaultCallback onFaulted)
         {
@@ -276,7 +286,10 @@ namespace System.Activities
             }
             catch (Exception ex)
             {
-                onFaulted(new NativeActivityFaultContext(parent), ex, instance);
+                var faultContext = new NativeActivityFaultContext(parent);
+                onFaulted(faultContext, ex, instance);
+                if (!faultContext.Handled)
+                    throw;
                 return;
             }
             onCompleted(parent, instance);

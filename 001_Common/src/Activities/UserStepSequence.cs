@@ -276,6 +276,7 @@ namespace Common.Activities
 
         private void OnFaulted(NativeActivityFaultContext faultContext, Exception propagatedException, ActivityInstance propagatedFrom)
         {
+            faultContext.HandleFault();
             UpdateClientActivityStatus(UserStepStatus.Errored);
 
             OnUserStepSequenceChanged(BuildEventArgs(String.Format("Client Activity: '{0}' Faulted", BookmarkName.Expression.ToString()), propagatedException));
