@@ -64,6 +64,14 @@ namespace Common.Tests
             Assert.Contains("'Order'\tStatus:\tCompleted", report.Message);
             Assert.Contains("'Pay'\tStatus:\tCompleted", report.Message);
             Assert.Equal("Pay", _events[1].Message);
+
+            Start(true, "Order", "Pay*", "Ship*");
+            string message;
+            Resume("Pay");
+            _sequence.UpdateActivityStatus("Ship", UserStepStatus.Completed, out message);
+            _sequence.UpdateActivityStatus("Order", UserStepStatus.Completed, out message);
+            Assert.EndsWith("\nPay", Resume("Pay"));
+            Assert.EndsWith("\nShip", Resume("Ship"));
         }
 
         [Fact]

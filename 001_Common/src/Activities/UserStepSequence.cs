@@ -123,6 +123,7 @@ namespace Common.Activities
                 return true;
             }
 
+            _nextActivity = null;
             return false;
         }
 
@@ -144,6 +145,7 @@ namespace Common.Activities
             if (s != null)
             {
                 updated = s.UpdateStatus(newStatus, out resultMessage);
+                SetNextActivity();
                 // Recomputed after every attempt, even when UpdateStatus returned false.
                 UpdateClientActivityStatus();
             }
