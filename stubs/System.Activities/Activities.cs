@@ -170,6 +170,14 @@ namespace System.Activities
         {
             Children.Add(child);
         }
+
+        /// <summary>
+        /// Declares a variable for the implementation children; the stand-in keeps no variable
+        /// values, so it only takes the declaration.
+        /// </summary>
+        public void AddImplementationVariable(Variable variable)
+        {
+        }
     }
 
     /// <summary>

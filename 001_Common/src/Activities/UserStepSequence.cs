@@ -194,9 +194,12 @@ namespace Common.Activities
         protected override void CacheMetadata(NativeActivityMetadata metadata)
         {
             // Children are registered as implementation children so this activity can schedule
-            // them itself from OnResumeBookmark.
+            // them itself from OnResumeBookmark; the variables as implementation variables, which
+            // those children see.
             foreach (var activity in InnerSequence.Activities)
                 metadata.AddImplementationChild(activity);
+            foreach (var variable in InnerSequence.Variables)
+                metadata.AddImplementationVariable(variable);
         }
 
         /// <summary>
