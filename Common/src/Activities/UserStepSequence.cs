@@ -96,9 +96,9 @@ namespace Common.Activities
         {
             for (var i = 0; i < InnerSequence.Activities.Count; i++)
             {
-                var uca = InnerSequence.Activities[i] as UserStepActivity;
-                if (uca != null)
-                    uca.Index = i;
+                var activity = InnerSequence.Activities[i] as UserStepActivity;
+                if (activity != null)
+                    activity.Index = i;
             }
             _activitiesInitialized = true;
         }
@@ -115,11 +115,11 @@ namespace Common.Activities
         {
             // A step counts as finished only with Completed or CompletedWithErrors set; the first
             // step with neither becomes the next one.
-            var uca = InnerSequence.Activities.FirstOrDefault(a => ((UserStepActivity) a).Status.IsNotSet(UserStepStatus.Completed) && ((UserStepActivity)a).Status.IsNotSet(UserStepStatus.CompletedWithErrors)) as UserStepActivity;
+            var activity = InnerSequence.Activities.FirstOrDefault(a => ((UserStepActivity) a).Status.IsNotSet(UserStepStatus.Completed) && ((UserStepActivity)a).Status.IsNotSet(UserStepStatus.CompletedWithErrors)) as UserStepActivity;
             
-            if (uca != null)
+            if (activity != null)
             {
-                _nextActivity = uca;
+                _nextActivity = activity;
                 return true;
             }
 
@@ -141,10 +141,10 @@ namespace Common.Activities
 
             // Matches on the expression text of each child's bookmark, so the name must equal that
             // text exactly. Only the first match is used when names repeat.
-            var s = InnerSequence.Activities.FirstOrDefault(a => ((UserStepActivity)a).BookmarkName.Expression.ToString() == bookmarkName) as UserStepActivity;
-            if (s != null)
+            var activity = InnerSequence.Activities.FirstOrDefault(a => ((UserStepActivity)a).BookmarkName.Expression.ToString() == bookmarkName) as UserStepActivity;
+            if (activity != null)
             {
-                updated = s.UpdateStatus(newStatus, out resultMessage);
+                updated = activity.UpdateStatus(newStatus, out resultMessage);
                 SetNextActivity();
                 // Recomputed after every attempt, even when UpdateStatus returned false.
                 UpdateClientActivityStatus();
